@@ -76,10 +76,9 @@ namespace ResourcePacker
                 // file follows the order of the file arguments.
                 p.StartInfo.Arguments = string.Format("{0} --type {1} --charset utf-8 -o {2}-f.tmp", fname, type, order); 
                 p.Start();
+                p.WaitForExit();
                 order++;
             }
-            // This waits only for the process started last.
-            p.WaitForExit();
 
             // The order and the number of files here come from the counter, not from the file
             // names.
