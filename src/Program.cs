@@ -59,6 +59,12 @@ namespace ResourcePacker
                         fnames.Add(args[i]);
                     }
                 }
+                if (outputFile == null)
+                {
+                    Console.WriteLine("Merge mode needs an output file: -o <file>");
+                    Environment.ExitCode = 1;
+                    return;
+                }
                 CompressAndMerge(fnames, type, outputFile);                
             }
         }
@@ -74,17 +80,17 @@ namespace ResourcePacker
             {
                 // Temporary outputs are named by position (0-f.tmp, 1-f.tmp, ...), so the merged
                 // file follows the order of the file arguments.
-                p.StartInfo.Arguments = string.Format("{0} --type {1} --charset utf-8 -o {2}-f.tmp", fname, type, order); 
+                p.StartInfo.Arguments = string.Format("\"{0}\" --type {1} --charset utf-8 -o {2}-f.tmp", fname, type, order); 
                 p.Start();
                 p.WaitForExit();
                 order++;
             }
 
             // The order and the number of files here come from the counter, not from the file
-            // names.
+            // names. The compressor wrote them in its working folder, the executable's folder.
             for (int i = 0; i < order; i++)
             {
-                string file = i + "-f.tmp";
+                string file = Path.Combine(bPath, i + "-f.tmp");
                 using (StreamReader sr = new StreamReader(file))
                 {
                     sb.AppendLine(sr.ReadToEnd());
@@ -122,7 +128,7 @@ namespace ResourcePacker
             p.StartInfo.CreateNoWindow = true;
             // The jar is started by file association; the default shell execute in .NET Framework
             // allows a non-executable file name.
-            p.StartInfo.FileName = fileName;
+            p.StartInfo.FileName = Path.Combine(bPath, fileName);
             return p;
         }
 
@@ -140,7 +146,7 @@ namespace ResourcePacker
             if (!Directory.Exists(outputPath))
             {
                 DirectoryInfo info = Directory.CreateDirectory(outputPath);
-                info.SetAccessControl(new DirectorySecurity(outputPath, AccessControlSections.All));
+                info.SetAccessControl(new DirectorySecurity(outputPath, AccessControlSections.Access));
             }
 
             DirectoryInfo source = new DirectoryInfo(inputPath);
@@ -155,7 +161,7 @@ namespace ResourcePacker
             if (!Directory.Exists(target.FullName))
             {
                 DirectoryInfo info = Directory.CreateDirectory(target.FullName);
-                info.SetAccessControl(new DirectorySecurity(target.FullName, AccessControlSections.All));
+                info.SetAccessControl(new DirectorySecurity(target.FullName, AccessControlSections.Access));
             }
 
             foreach (FileInfo fi in source.GetFiles())
@@ -176,7 +182,7 @@ namespace ResourcePacker
                 if (svnIdx.Equals(-1) && directoryName.IndexOf("resharper").Equals(-1))
                 {
                     DirectoryInfo nextTargetSubDir = target.CreateSubdirectory(diSourceSub.Name);
-                    nextTargetSubDir.SetAccessControl(new DirectorySecurity(diSourceSub.FullName, AccessControlSections.All));
+                    nextTargetSubDir.SetAccessControl(new DirectorySecurity(diSourceSub.FullName, AccessControlSections.Access));
                     CopyTree(diSourceSub, nextTargetSubDir);
                 }
             }
@@ -261,7 +267,7 @@ namespace ResourcePacker
                 FileInfo ofi = new FileInfo(outputFile);
 
                 // The output is written to the input file's own folder.
-                p.StartInfo.Arguments = string.Format("{0} --type {1} --charset utf-8 -o {2}", fi.FullName, type, Path.Combine(fi.Directory.FullName, ofi.Name));
+                p.StartInfo.Arguments = string.Format("\"{0}\" --type {1} --charset utf-8 -o \"{2}\"", fi.FullName, type, Path.Combine(fi.Directory.FullName, ofi.Name));
                 p.Start();
                 p.WaitForExit();
 
@@ -271,14 +277,18 @@ namespace ResourcePacker
                 if (!Directory.Exists(targetFolder))
                 {
                     DirectoryInfo info = Directory.CreateDirectory(targetFolder);
-                    info.SetAccessControl(new DirectorySecurity(targetFolder, AccessControlSections.All));
+                    info.SetAccessControl(new DirectorySecurity(targetFolder, AccessControlSections.Access));
                 }
 
                 // The move looks for the output in the executable's folder, so it only finds a
-                // file when the input lived there. Otherwise the failure is swallowed and the
-                // output stays beside its source.
+                // file when the input lived there; it then replaces a packed file from an earlier
+                // run. Otherwise the failure is swallowed and the output stays beside its source.
                 try
                 {
+                    if (File.Exists(Path.Combine(bPath, ofi.Name)))
+                    {
+                        File.Delete(Path.Combine(targetFolder, ofi.Name));
+                    }
                     File.Move(Path.Combine(bPath, ofi.Name), Path.Combine(targetFolder, ofi.Name));
                 }
                 catch(Exception)
@@ -298,8 +308,8 @@ namespace ResourcePacker
         private static string RenameFile(FileInfo fi, string append)
         {
             // Example: "site.css" with ".pack" becomes "site.pack.css". With null the name is
-            // unchanged. Every occurrence of the extension text in the name is replaced.
-            return fi.Name.Replace(fi.Extension, string.Format("{0}{1}", append, fi.Extension));
+            // unchanged. Only the last extension is followed by the appended text.
+            return string.Format("{0}{1}{2}", Path.GetFileNameWithoutExtension(fi.Name), append, fi.Extension);
         }
 
         private static string RenameFile(FileInfo fi)
