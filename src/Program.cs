@@ -283,13 +283,15 @@ namespace ResourcePacker
                 // The move looks for the output in the executable's folder, so it only finds a
                 // file when the input lived there; it then replaces a packed file from an earlier
                 // run. Otherwise the failure is swallowed and the output stays beside its source.
+                string packedFile = Path.Combine(bPath, ofi.Name);
+                string movedFile = Path.Combine(targetFolder, ofi.Name);
                 try
                 {
-                    if (File.Exists(Path.Combine(bPath, ofi.Name)))
+                    if (File.Exists(packedFile))
                     {
-                        File.Delete(Path.Combine(targetFolder, ofi.Name));
+                        File.Delete(movedFile);
                     }
-                    File.Move(Path.Combine(bPath, ofi.Name), Path.Combine(targetFolder, ofi.Name));
+                    File.Move(packedFile, movedFile);
                 }
                 catch(Exception)
                 {
