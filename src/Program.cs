@@ -103,7 +103,6 @@ namespace ResourcePacker
             using (TextWriter tw = new StreamWriter(outputFile, false))
             {
                 tw.Write(sb.ToString());
-                tw.Dispose();
             }
         }
 
@@ -178,8 +177,7 @@ namespace ResourcePacker
             foreach (DirectoryInfo diSourceSub in source.GetDirectories())
             {
                 string directoryName = diSourceSub.Name.ToLowerInvariant();
-                int svnIdx = directoryName.IndexOf("svn");
-                if (svnIdx.Equals(-1) && directoryName.IndexOf("resharper").Equals(-1))
+                if (directoryName.IndexOf("svn").Equals(-1) && directoryName.IndexOf("resharper").Equals(-1))
                 {
                     DirectoryInfo nextTargetSubDir = target.CreateSubdirectory(diSourceSub.Name);
                     nextTargetSubDir.SetAccessControl(new DirectorySecurity(diSourceSub.FullName, AccessControlSections.Access));
@@ -222,8 +220,7 @@ namespace ResourcePacker
             foreach (DirectoryInfo diSourceSub in target.GetDirectories())
             {
                 string directoryName = diSourceSub.Name.ToLowerInvariant();
-                int svnIdx = directoryName.IndexOf("svn");
-                if (svnIdx.Equals(-1) && directoryName.IndexOf("resharper").Equals(-1))
+                if (directoryName.IndexOf("svn").Equals(-1) && directoryName.IndexOf("resharper").Equals(-1))
                 {
                     PackAll(diSourceSub, p);
                 }
