@@ -217,12 +217,12 @@ namespace ResourcePacker
                 Pack(p, "js", fi.FullName);
             }
 
-            foreach (DirectoryInfo diSourceSub in target.GetDirectories())
+            foreach (DirectoryInfo diTargetSub in target.GetDirectories())
             {
-                string directoryName = diSourceSub.Name.ToLowerInvariant();
+                string directoryName = diTargetSub.Name.ToLowerInvariant();
                 if (directoryName.IndexOf("svn").Equals(-1) && directoryName.IndexOf("resharper").Equals(-1))
                 {
-                    PackAll(diSourceSub, p);
+                    PackAll(diTargetSub, p);
                 }
             }
         }
